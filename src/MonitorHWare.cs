@@ -78,7 +78,7 @@ namespace ACtCHWMonitor
         {
             _timer = new System.Timers.Timer();
             _InfoUpdateTimer = new System.Timers.Timer();
-            _str_SystemDrive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+            _str_SystemDrive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System) + Path.DirectorySeparatorChar);
             // Both pipes listen before the first WMI load, so UI messages can already reach the
             // handlers during construction.
             _pipe.Listen(PipeDef._ACCPipeName_Checkup_SMART);
