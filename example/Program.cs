@@ -18,7 +18,8 @@ namespace MonitorHost
             Assembly plugin = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ACtCHWMonitor.dll"));
             Type type = plugin.GetTypes().First(t => typeof(IMonitorObject).IsAssignableFrom(t) && !t.IsAbstract);
             IMonitorObject monitor = (IMonitorObject)Activator.CreateInstance(type);
-            Start(monitor);
+            monitor.StartMonitor();
+            monitor.MonitorStatus = MonitorEnums.MonitorStatus.MonitorStarted;
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -34,12 +35,6 @@ namespace MonitorHost
                 }
             }
             Stop(monitor);
-        }
-
-        static void Start(IMonitorObject monitor)
-        {
-            monitor.StartMonitor();
-            monitor.MonitorStatus = MonitorEnums.MonitorStatus.MonitorStarted;
         }
 
         static void Stop(IMonitorObject monitor)

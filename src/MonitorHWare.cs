@@ -337,7 +337,8 @@ namespace ACtCHWMonitor
             lAllTestItems = _pDiagnosticController.GetAllTestItems();
 
             // Only HardDisk entries are kept, and FillHDDTestItems selects what runs on each.
-            // Items are appended to lSpecificTestItems, which progress and result code read later.
+            // lSpecificTestItems is emptied first, so progress and result code read this run alone.
+            lSpecificTestItems.Clear();
             for (int i = 0; i < lAllTestItems.Count; i++)
             {
                 MultiDevicesTests TestDevices = lAllTestItems[i];
@@ -660,9 +661,9 @@ namespace ACtCHWMonitor
                 return TestResult.TR_Cancel;
             }
 
-            // Status is "1" for a warning and "3" otherwise, so a passed or cancelled result
-            // reaching here is also stored as "3".
-            writeIni.WriteIni_WMILog(HDDLED, "Status", (result == TestResult.TR_Warning) ? "1" : "3");
+            // Status is written only for a warning ("1") or a bad result ("3").
+            if (result == TestResult.TR_Warning || result == TestResult.TR_Bad)
+                writeIni.WriteIni_WMILog(HDDLED, "Status", (result == TestResult.TR_Warning) ? "1" : "3");
             return result;
         }
 

@@ -43,7 +43,7 @@ namespace Library
 
         public static string MachinePath
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(IniFile).Assembly.Location), "Machine.ini"); }
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Machine.ini"); }
         }
 
         public static string Machine(string section, string key)
