@@ -368,6 +368,8 @@ namespace ACtCHWMonitor
                     MDH.UpdateValue(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), "period", (int)(24 * 60 * 60 * 1000), MonitorEnums.RegistryValueType.enInt);
                 }
                 _timer.Interval = (int)MDH.GetRegistryKeyValue(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), "period");
+                // Each start arms the timer again: the handler is attached once, however often.
+                _timer.Elapsed -= new System.Timers.ElapsedEventHandler(_timer_Elapsed);
                 _timer.Elapsed += new System.Timers.ElapsedEventHandler(_timer_Elapsed);
                 _timer.Start();
             }
