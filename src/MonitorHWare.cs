@@ -267,8 +267,16 @@ namespace ACtCHWMonitor
         public override bool StopMonitor()
         {
             // Stopping the self-test timer first keeps it from calling startTest while the
-            // controller is being released.
+            // controller is being released. The poll timer and the event watcher stop too:
+            // StartMonitor starts them again.
             _timer.Stop();
+            _InfoUpdateTimer.Stop();
+            if (wmiWatcher != null)
+            {
+                wmiWatcher.Stop();
+                wmiWatcher.Dispose();
+                wmiWatcher = null;
+            }
             if (_pDiagnosticController != null)
             {
                 // Removing a new delegate instance works because delegates compare equal by target
@@ -320,15 +328,15 @@ namespace ACtCHWMonitor
             }
 
             LogDebug.Log.i("[HWMonitorSmart] Waiting for idle");
-            // Always sleeps at least once for 180000 ms (3 minutes). It checks again only while
-            // registry isTesting is "True", no full-screen app is on the main display, and the
-            // system load is not Free. Any one of those ends the wait.
+            // Always sleeps at least once for 180000 ms (3 minutes). It sleeps again while registry
+            // isTesting is "True", a full-screen app is on the main display, or the system load is
+            // not Free.
             do
             {
                 Thread.Sleep(180000);
                 isTesting = (string)MDH.GetRegistryKeyValue(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), "isTesting");
             }
-            while (isTesting == "True" && !FullScreenDetector.CFullScreenDetector.Instance.CurrentAppFullScreenOnMainDisplay() && DetectIdle.Inst.GetSysLoadingStatus() != MonitorEnums.SystemLoadingStatus.Free);
+            while (isTesting == "True" || FullScreenDetector.CFullScreenDetector.Instance.CurrentAppFullScreenOnMainDisplay() || DetectIdle.Inst.GetSysLoadingStatus() != MonitorEnums.SystemLoadingStatus.Free);
 
             // The registry flag is set before the test starts, so other readers of isTesting see
             // the run as busy.
@@ -415,12 +423,12 @@ namespace ACtCHWMonitor
         }
 
         /// <summary>
-        /// Message 1 on the SMART pipe stops the running test. It assumes StartMonitor has already
-        /// created the controller.
+        /// Message 1 on the SMART pipe stops the running test. Before StartMonitor has created the
+        /// controller, or without firmware support, there is none to stop.
         /// </summary>
         private void _pipeServer_ReceiveMessage(int arg)
         {
-            if (arg == 1)
+            if (arg == 1 && _pDiagnosticController != null)
             {
                 _pDiagnosticController.StopTest(lSpecificTestItems);
             }
@@ -616,14 +624,15 @@ namespace ACtCHWMonitor
 
             loadHDDindex();
 
-            // Starts at TR_Warning. Every selected item that converts to something else overwrites
-            // the result, so the last non-warning item wins. The value is not reset between
-            // devices and carries over from one drive to the next.
+            // Each drive's result starts at TR_Warning, and every selected item that converts to
+            // something else overwrites it, so the drive's last non-warning item wins. The run's
+            // result follows the same rule, except that a bad drive keeps the run bad.
             TestResult result = TestResult.TR_Warning;
             bool isTest = false;
             foreach (DeviceTests device in input.m_lDeviceList)
             {
                 LogDebug.Log.i("[HWMonitorSmart] HDDTestResult device=" + device.m_strDeviceTypeForMulitDevice);
+                TestResult deviceResult = TestResult.TR_Warning;
 
                 
                 foreach (TestItem item in device.m_lTestItemList)
@@ -634,14 +643,16 @@ namespace ACtCHWMonitor
                     TestResult tmp = resultConvert(item);
                     if (tmp != TestResult.TR_Warning)
                     {
-                        result = tmp;
+                        deviceResult = tmp;
+                        if (result != TestResult.TR_Bad)
+                            result = tmp;
                     }
                     LogDebug.Log.i("    [HWMonitorSmart] TestItem=" + item.m_strOptionName + " result=" + tmp);
                 }
 
                 // A per-drive result is written only for warning or bad results, and only when the
                 // drive's serial number matches one of the six INI slots.
-                if (result == TestResult.TR_Warning || result == TestResult.TR_Bad)
+                if (deviceResult == TestResult.TR_Warning || deviceResult == TestResult.TR_Bad)
                 {
                     foreach (DiagDeviceInfo info in device.m_lDeviceInfo)
                     {
@@ -650,7 +661,7 @@ namespace ACtCHWMonitor
                             int index = findHDDindex(info.m_value);
                             if(index == -1)
                                 break;
-                            writeIni.WriteIni_WMILog(HDDLED, "HDD" + index + "res", result.ToString());
+                            writeIni.WriteIni_WMILog(HDDLED, "HDD" + index + "res", deviceResult.ToString());
                             break;
                         }
                     }

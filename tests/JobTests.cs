@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Threading;
 using ACCPipes;
 using Library;
@@ -31,24 +35,26 @@ namespace ACtCHWMonitor.Tests
         }
 
         [Fact]
-        public void Job2_PollRewritesLogOnlyWhileSmartTestAndMonitorAreOn()
+        public void Job2_PollRewritesLogOnlyWhileStartedWithSmartTestAndMonitorOn()
         {
             SetRegistry("period", 24 * 60 * 60 * 1000);
             SetRegistry("SMARTtest", 1);
             MonitorHWare monitor = Start();
             DeleteLog();
             WaitFor(() => Log("General", "Time") != null, 25, "the poll rewrites the log");
-            foreach (string off in new[] { "HWMEnable", "SMARTtest" })
+            foreach (string off in new[] { "HWMEnable", "SMARTtest", "StopMonitor" })
             {
                 SetRegistry("SMARTtest", 1);
                 SetRegistry("HWMEnable", 1);
-                SetRegistry(off, 0);
+                if (off == "StopMonitor")
+                    monitor.StopMonitor();
+                else
+                    SetRegistry(off, 0);
                 Thread.Sleep(1000);
                 DeleteLog();
                 Thread.Sleep(21000);
-                Assert.True(Log("General", "Time") == null, "no poll while " + off + " is 0");
+                Assert.True(Log("General", "Time") == null, "no poll after " + off);
             }
-            monitor.StopMonitor();
         }
 
         [Fact]
@@ -76,10 +82,8 @@ namespace ACtCHWMonitor.Tests
         [Fact]
         public void Job5_ScheduledSelfTestMarksBadDiskAndNextRunEndsOnItsOwn()
         {
+            // The passing NVMe drive comes after the bad disk: the run stays bad.
             SetMachine("Drive1", "SmartResult", "TR_Bad");
-            // The NVMe drive, without support, and the USB drive must stay unselected: a passing
-            // result of theirs would come after the disk's and win.
-            SetMachine("Drive2", "SmartSupport", "0");
             MonitorHWare monitor = StartSelfTest();
             WaitForRunEnd(monitor);
             Assert.Equal("TR_Bad", Log("HDD LED", "HDD1res"));
@@ -105,10 +109,16 @@ namespace ACtCHWMonitor.Tests
         {
             SetMachine("Drive1", "SmartResult", "TR_Bad");
             SetMachine("Drive2", "SmartSupport", "0");
+            // A plug-in that is not started takes the message too, with no test to stop.
+            new MonitorHWare();
             MonitorHWare monitor = StartSelfTest();
-            Send(PipeDef._ACCPipeName_Checkup_SMART, "1");
-            WaitForRunEnd(monitor);
+            string logged = Logged(() =>
+            {
+                Send(PipeDef._ACCPipeName_Checkup_SMART, "1");
+                WaitForRunEnd(monitor);
+            });
             Assert.Equal("0", LedState("HDDLED_Out"));
+            Assert.DoesNotContain("NullReferenceException", logged);
             monitor.StopMonitor();
         }
 
@@ -125,7 +135,16 @@ namespace ACtCHWMonitor.Tests
             DeleteRegistry("period");
             monitor.UpdateMonitor();
             Assert.Equal(24 * 60 * 60 * 1000, GetRegistry("period"));
+
+            // However often the plug-in starts, each time the timer elapses runs the test once.
             monitor.StopMonitor();
+            SetRegistry("period", 1000);
+            monitor.UpdateMonitor();
+            List<DateTime> elapsed = Logged(() => Thread.Sleep(3500)).Split('\n').Where(line => line.Contains("[HWMonitorSmart] timer_Elapsed"))
+                .Select(line => DateTime.ParseExact(line.Substring(0, 23), "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)).ToList();
+            monitor.StopMonitor();
+            Assert.True(elapsed.Count >= 2, "the timer elapses");
+            Assert.All(elapsed.Skip(1).Zip(elapsed, (later, earlier) => later - earlier), gap => Assert.True(gap.TotalMilliseconds > 500));
         }
 
         private static string LedState(string option)

@@ -100,6 +100,25 @@ namespace ACtCHWMonitor.Tests
             }
         }
 
+        /// <summary>
+        /// What the plug-ins log while the action runs.
+        /// </summary>
+        protected static string Logged(Action action)
+        {
+            TextWriter console = Console.Out;
+            StringWriter logged = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(logged));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return logged.ToString();
+        }
+
         protected static void WaitFor(Func<bool> condition, int seconds, string what)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
