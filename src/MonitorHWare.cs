@@ -64,9 +64,9 @@ namespace ACtCHWMonitor
 
         private string CPUFanLED = "CPU Fan LED";
 
-        private string SystemTemFanLED = "System Temperature LED";
+        private string SystemTempLED = "System Temperature LED";
 
-        private string CPUTemFanLED = "CPU Temperature LED";
+        private string CPUTempLED = "CPU Temperature LED";
 
         private string MemLED = "Memery LED";
 
@@ -82,7 +82,7 @@ namespace ACtCHWMonitor
             // Both pipes listen before the first WMI load, so UI messages can already reach the
             // handlers during construction.
             _pipe.Listen(PipeDef._ACCPipeName_Checkup_SMART);
-            _pipe.PipeMessage_Checkup_SMART += new DelegateMessage_Checkup_SMART(_pipeServer_ReceiveMessage);
+            _pipe.PipeMessage_Checkup_SMART += new DelegateMessage_Checkup_SMART(_pipe_ReceiveMessage);
 
             _pipeServer = new ACCPipes.PipeServer();
             _pipeServer.Listen(PipeDef._ACCPipeName_SystemHealthMonitor);
@@ -116,10 +116,10 @@ namespace ACtCHWMonitor
             // throw. The catch only logs it, so the flag stays false.
             try
             {
-                Microsoft.Win32.RegistryKey key2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\OEM\\CareCenter");
-                if (key2 != null)
+                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\OEM\\CareCenter");
+                if (key != null)
                 {
-                    object value = (object)key2.GetValue("hwHeahthPullingWMIEvt");
+                    object value = (object)key.GetValue("hwHeahthPullingWMIEvt");
                     if (value != null)
                     {
                          LogDebug.Log.i("[HWMonitorSmart] val=" + (int)value);
@@ -426,7 +426,7 @@ namespace ACtCHWMonitor
         /// Message 1 on the SMART pipe stops the running test. Before StartMonitor has created the
         /// controller, or without firmware support, there is none to stop.
         /// </summary>
-        private void _pipeServer_ReceiveMessage(int arg)
+        private void _pipe_ReceiveMessage(int arg)
         {
             if (arg == 1 && _pDiagnosticController != null)
             {
@@ -444,14 +444,14 @@ namespace ACtCHWMonitor
         {
             
             MDH.UpdateValue(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), "isTesting", "False", MonitorEnums.RegistryValueType.enString);
-            TestResult TestResult = GetFinalTestResult(lSpecificTestItems);
-            LogDebug.Log.i("[HWMonitorSmart] GetFinalTestResult=" + TestResult);
-            if (TestResult != TestResult.TR_Cancel && TestResult != TestResult.TR_Passed)
+            TestResult finalResult = GetFinalTestResult(lSpecificTestItems);
+            LogDebug.Log.i("[HWMonitorSmart] GetFinalTestResult=" + finalResult);
+            if (finalResult != TestResult.TR_Cancel && finalResult != TestResult.TR_Passed)
             {
                 long retVal = 0;
 
                    
-                if (TestResult == TestResult.TR_Warning)
+                if (finalResult == TestResult.TR_Warning)
                 {
                     wmimanagementwmi.SetBIOSOption(Library.BIOSOption.HDDLED_Out, 1, ref retVal);
                 }
@@ -512,9 +512,9 @@ namespace ACtCHWMonitor
             {
                 byte[] evtbuf = (byte[])e.NewEvent.Properties["EventDetail"].Value;
                 LogDebug.Log.i("[HWM] WMIEvent Get Event:" + evtbuf[0]);
-                foreach (byte bvt in evtbuf)
+                foreach (byte eventByte in evtbuf)
                 {
-                    LogDebug.Log.i("[HWM] WMIEvent=" + bvt);
+                    LogDebug.Log.i("[HWM] WMIEvent=" + eventByte);
                 }
                 if (evtbuf[0] == 1)
                 {
@@ -574,9 +574,9 @@ namespace ACtCHWMonitor
             {
                 byte[] evtbuf = (byte[])e.NewEvent.Properties["EventDetail"].Value;
                 LogDebug.Log.i("[HWM] WMIEvent Get Event:" + evtbuf[0]);
-                foreach (byte bvt in evtbuf)
+                foreach (byte eventByte in evtbuf)
                 {
-                    LogDebug.Log.i("[HWM] WMIEvent=" + bvt);
+                    LogDebug.Log.i("[HWM] WMIEvent=" + eventByte);
                 }
                 if (evtbuf[0] == 1)
                 {
@@ -616,7 +616,7 @@ namespace ACtCHWMonitor
 
         /// <summary>
         /// FromSMART is set to 1 before any result is known. loadHDDindex must run before
-        /// findHDDindex, which reads HDDnameList.
+        /// findHDDindex, which reads HDDsnList.
         /// </summary>
         private TestResult HDDTestResult(MultiDevicesTests input)
         {
@@ -640,14 +640,14 @@ namespace ACtCHWMonitor
 
                     if (item.m_bSelectStatus == false) continue;
                     isTest = true;
-                    TestResult tmp = resultConvert(item);
-                    if (tmp != TestResult.TR_Warning)
+                    TestResult itemResult = resultConvert(item);
+                    if (itemResult != TestResult.TR_Warning)
                     {
-                        deviceResult = tmp;
+                        deviceResult = itemResult;
                         if (result != TestResult.TR_Bad)
-                            result = tmp;
+                            result = itemResult;
                     }
-                    LogDebug.Log.i("    [HWMonitorSmart] TestItem=" + item.m_strOptionName + " result=" + tmp);
+                    LogDebug.Log.i("    [HWMonitorSmart] TestItem=" + item.m_strOptionName + " result=" + itemResult);
                 }
 
                 // A per-drive result is written only for warning or bad results, and only when the
@@ -680,42 +680,42 @@ namespace ACtCHWMonitor
             return result;
         }
 
-        private string[] HDDnameList;
+        private string[] HDDsnList;
 
         /// <summary>
-        /// Reads drive names from INI slots 1 to 6 into positions 0 to 5. HDDname is reused, so a
-        /// slot the reader leaves untouched keeps the previous slot's value.
+        /// Reads drive serial numbers from INI slots 1 to 6 into positions 0 to 5. HDDsn is reused,
+        /// so a slot the reader leaves untouched keeps the previous slot's value.
         /// </summary>
         private void loadHDDindex()
         {
 
-            HDDnameList = new string[6];
-            string HDDname = "";
+            HDDsnList = new string[6];
+            string HDDsn = "";
             for (int j = 1; j <= 6; j++)
             {
-                writeIni.GetHDDfromIni(ref HDDname, j, 1);
-                HDDnameList[j - 1] = HDDname;
+                writeIni.GetHDDfromIni(ref HDDsn, j, 1);
+                HDDsnList[j - 1] = HDDsn;
 
             }
         }
 
         /// <summary>
-        /// Returns the 1-based slot, 1 to 6, whose stored name equals HDDinfo, or -1 when none
-        /// match. notfind becomes true on a match, despite its name.
+        /// Returns the 1-based slot, 1 to 6, whose stored serial number equals serialNumber, or -1
+        /// when none match.
         /// </summary>
-        private int findHDDindex(string HDDinfo)
+        private int findHDDindex(string serialNumber)
         {
             int i;
-            bool notfind = false;
+            bool found = false;
             for (i = 1; i <= 6; i++)
             {
-                if (HDDinfo == HDDnameList[i-1])
+                if (serialNumber == HDDsnList[i-1])
                 {
-                    notfind = true;
+                    found = true;
                     break;
                 }
             }
-            if (notfind)
+            if (found)
                 return i;
             else
                 return -1;
@@ -910,8 +910,8 @@ namespace ACtCHWMonitor
             }
             else
             {
-                List<HardwareDeviceManager.HardDriveName> modeltest = new List<HardwareDeviceManager.HardDriveName>();
-                HardwareDeviceManager.GetDeviceHardDrive(ref modeltest, true);
+                List<HardwareDeviceManager.HardDriveName> hardDrives = new List<HardwareDeviceManager.HardDriveName>();
+                HardwareDeviceManager.GetDeviceHardDrive(ref hardDrives, true);
                 // Blanks 20 HDD key sets before listing. Keys use the list position plus one, so a
                 // skipped USB drive leaves a gap, and drives past 20 are not cleared first.
                 for (int i = 0; i < 20; i++)
@@ -920,15 +920,15 @@ namespace ACtCHWMonitor
                     writeIni.WriteIni_WMILog(HDDLED, "HDDsn" + (i + 1), null);
                     writeIni.WriteIni_WMILog(HDDLED, "HDDsize" + (i + 1), null);
                 }
-                for (int hddindex = 0; hddindex < modeltest.Count; hddindex++)
+                for (int hddindex = 0; hddindex < hardDrives.Count; hddindex++)
                 {
-                    if (modeltest[hddindex].HardDriveType != "USB" && !modeltest[hddindex].HardModelName.Contains("USB"))
+                    if (hardDrives[hddindex].HardDriveType != "USB" && !hardDrives[hddindex].HardModelName.Contains("USB"))
                     {
-                        LogDebug.Log.i("[HWMonitor] HardModelName:" + modeltest[hddindex].HardModelName);
-                        LogDebug.Log.i("[HWMonitor] HardDeviceName:" + modeltest[hddindex].HardDeviceName);
-                        writeIni.WriteIni_WMILog(HDDLED, "HDD" + (hddindex + 1), modeltest[hddindex].HardModelName);
-                        writeIni.WriteIni_WMILog(HDDLED, "HDDsn" + (hddindex + 1), modeltest[hddindex].HardDriveSN);
-                        writeIni.WriteIni_WMILog(HDDLED, "HDDsize" + (hddindex + 1), modeltest[hddindex].HardDriveSize);
+                        LogDebug.Log.i("[HWMonitor] HardModelName:" + hardDrives[hddindex].HardModelName);
+                        LogDebug.Log.i("[HWMonitor] HardDeviceName:" + hardDrives[hddindex].HardDeviceName);
+                        writeIni.WriteIni_WMILog(HDDLED, "HDD" + (hddindex + 1), hardDrives[hddindex].HardModelName);
+                        writeIni.WriteIni_WMILog(HDDLED, "HDDsn" + (hddindex + 1), hardDrives[hddindex].HardDriveSN);
+                        writeIni.WriteIni_WMILog(HDDLED, "HDDsize" + (hddindex + 1), hardDrives[hddindex].HardDriveSize);
                     }
                 }
                 writeIni.WriteIni_WMILog(HDDLED, "FromSMART", "0");
@@ -1029,8 +1029,8 @@ namespace ACtCHWMonitor
             }
             else
             {
-                List<HardwareDeviceManager.HardDriveName> modeltest = new List<HardwareDeviceManager.HardDriveName>();
-                HardwareDeviceManager.GetDeviceHardDrive(ref modeltest, true);
+                List<HardwareDeviceManager.HardDriveName> hardDrives = new List<HardwareDeviceManager.HardDriveName>();
+                HardwareDeviceManager.GetDeviceHardDrive(ref hardDrives, true);
                 for (int i = 0; i < 20; i++)
                 {
                     writeIni.WriteIni_WMILog(HDDLED, "HDD" + (i + 1), null);
@@ -1042,12 +1042,12 @@ namespace ACtCHWMonitor
                 // drive moves to the NvME section.
                 int hddindex = 0;
                 int nvmeIndex = 0;
-                for (int i = 0; i < modeltest.Count; i++)
+                for (int i = 0; i < hardDrives.Count; i++)
                 {
-                    if (modeltest[i].HardDriveType != "USB" && !modeltest[i].HardModelName.Contains("USB"))
+                    if (hardDrives[i].HardDriveType != "USB" && !hardDrives[i].HardModelName.Contains("USB"))
                     {
-                        LogDebug.Log.i("[HWMonitor] HardModelName:" + modeltest[i].HardModelName);
-                        LogDebug.Log.i("[HWMonitor] HardDeviceName:" + modeltest[i].HardDeviceName);
+                        LogDebug.Log.i("[HWMonitor] HardModelName:" + hardDrives[i].HardModelName);
+                        LogDebug.Log.i("[HWMonitor] HardDeviceName:" + hardDrives[i].HardDeviceName);
 
                         //Move nvme device into NvME writeini.
                         if (nvmeIndex == 0)
@@ -1061,11 +1061,11 @@ namespace ACtCHWMonitor
                                 // A match needs ADS field 2 equal to "nvme", ignoring case, and
                                 // field 3 equal to this drive's serial number. ADS slots 1 to 20
                                 // are searched.
-                                if (hddDeviceNameFromAD.ToLower().Equals("nvme")&&modeltest[i].HardDriveSN.Equals(hddDeviceSnFromAD))
+                                if (hddDeviceNameFromAD.ToLower().Equals("nvme")&&hardDrives[i].HardDriveSN.Equals(hddDeviceSnFromAD))
                                 {
-                                        writeIni.WriteIni_WMILog(NvMELED, "HDD" + (nvmeIndex + 1), modeltest[i].HardModelName);
-                                        writeIni.WriteIni_WMILog(NvMELED, "HDDsn" + (nvmeIndex + 1), modeltest[i].HardDriveSN);
-                                        writeIni.WriteIni_WMILog(NvMELED, "HDDsize" + (nvmeIndex + 1), modeltest[i].HardDriveSize);
+                                        writeIni.WriteIni_WMILog(NvMELED, "HDD" + (nvmeIndex + 1), hardDrives[i].HardModelName);
+                                        writeIni.WriteIni_WMILog(NvMELED, "HDDsn" + (nvmeIndex + 1), hardDrives[i].HardDriveSN);
+                                        writeIni.WriteIni_WMILog(NvMELED, "HDDsize" + (nvmeIndex + 1), hardDrives[i].HardDriveSize);
                                         writeIni.WriteIni_WMILog(NvMELED, "FromSMART", "0");
                                         nvmeIndex++;
                                         break;
@@ -1073,17 +1073,17 @@ namespace ACtCHWMonitor
                             }
                             if (nvmeIndex == 0)
                             {
-                                writeIni.WriteIni_WMILog(HDDLED, "HDD" + (hddindex + 1), modeltest[i].HardModelName);
-                                writeIni.WriteIni_WMILog(HDDLED, "HDDsn" + (hddindex + 1), modeltest[i].HardDriveSN);
-                                writeIni.WriteIni_WMILog(HDDLED, "HDDsize" + (hddindex + 1), modeltest[i].HardDriveSize);
+                                writeIni.WriteIni_WMILog(HDDLED, "HDD" + (hddindex + 1), hardDrives[i].HardModelName);
+                                writeIni.WriteIni_WMILog(HDDLED, "HDDsn" + (hddindex + 1), hardDrives[i].HardDriveSN);
+                                writeIni.WriteIni_WMILog(HDDLED, "HDDsize" + (hddindex + 1), hardDrives[i].HardDriveSize);
                                 hddindex++;
                             }
                         }
                         else
                         {
-                            writeIni.WriteIni_WMILog(HDDLED, "HDD" + (hddindex + 1), modeltest[i].HardModelName);
-                            writeIni.WriteIni_WMILog(HDDLED, "HDDsn" + (hddindex + 1), modeltest[i].HardDriveSN);
-                            writeIni.WriteIni_WMILog(HDDLED, "HDDsize" + (hddindex + 1), modeltest[i].HardDriveSize);
+                            writeIni.WriteIni_WMILog(HDDLED, "HDD" + (hddindex + 1), hardDrives[i].HardModelName);
+                            writeIni.WriteIni_WMILog(HDDLED, "HDDsn" + (hddindex + 1), hardDrives[i].HardDriveSN);
+                            writeIni.WriteIni_WMILog(HDDLED, "HDDsize" + (hddindex + 1), hardDrives[i].HardDriveSize);
                             hddindex++;
                         }
                     }
@@ -1103,32 +1103,32 @@ namespace ACtCHWMonitor
         {
             try
             {
-                string gitem = "";
+                string section = "";
                 switch (item)
                 {
                     case BIOSOption.HWMonitorMaster:
-                        gitem = HealthMonitorMaster;
+                        section = HealthMonitorMaster;
                         break;
                     case BIOSOption.SysFanLED_Out:
-                        gitem = SysFANLED;
+                        section = SysFANLED;
                         break;
                     case BIOSOption.CPUFanLED_Out:
-                        gitem = CPUFanLED;
+                        section = CPUFanLED;
                         break;
                     case BIOSOption.SystemTempLED_Out:
-                        gitem = SystemTemFanLED;
+                        section = SystemTempLED;
                         break;
                     case BIOSOption.CPUTempLED_Out:
-                        gitem = CPUTemFanLED;
+                        section = CPUTempLED;
                         break;
                     case BIOSOption.MemoryLED_Out:
-                        gitem = MemLED;
+                        section = MemLED;
                         break;
                     case BIOSOption.HDDLED_Out:
-                        gitem = HDDLED;
+                        section = HDDLED;
                         break;
                     case BIOSOption.NvMELED_Out:
-                        gitem = NvMELED;
+                        section = NvMELED;
                         break;
                 }
 
@@ -1136,15 +1136,15 @@ namespace ACtCHWMonitor
                 errorcode = -1;
                 status = 0;
                 bool BIOSfunResult = wmimanagementwmi.GetBIOSOption(item, ref state, ref errorcode, ref status);
-                LogDebug.Log.i("[HWMonitor] [" + gitem + "] errorcode=0x" + errorcode.ToString("X")
+                LogDebug.Log.i("[HWMonitor] [" + section + "] errorcode=0x" + errorcode.ToString("X")
                     + "\tstate=0x" + state.ToString("X") + "\tBIOSfunResult=" + BIOSfunResult);
 
                 // All four values are written even when the firmware call returned false. Readers
                 // should check BIOSfunResult.
-                writeIni.WriteIni_WMILog(gitem, "Status", state.ToString());
-                writeIni.WriteIni_WMILog(gitem, "Errorcode", errorcode.ToString());
-                writeIni.WriteIni_WMILog(gitem, "StatusDetail", status.ToString());
-                writeIni.WriteIni_WMILog(gitem, "BIOSfunResult", BIOSfunResult.ToString());
+                writeIni.WriteIni_WMILog(section, "Status", state.ToString());
+                writeIni.WriteIni_WMILog(section, "Errorcode", errorcode.ToString());
+                writeIni.WriteIni_WMILog(section, "StatusDetail", status.ToString());
+                writeIni.WriteIni_WMILog(section, "BIOSfunResult", BIOSfunResult.ToString());
                 return BIOSfunResult;
             }
             catch (Exception ex)
@@ -1162,32 +1162,32 @@ namespace ACtCHWMonitor
         {
             try
             {
-                string gitem = "";
+                string section = "";
                 switch (item)
                 {
                     case BIOSOption_AlririoGenericMethod.HWMonitorMaster:
-                        gitem = HealthMonitorMaster;
+                        section = HealthMonitorMaster;
                         break;
                     case BIOSOption_AlririoGenericMethod.SysFanLED_Out:
-                        gitem = SysFANLED;
+                        section = SysFANLED;
                         break;
                     case BIOSOption_AlririoGenericMethod.CPUFanLED_Out:
-                        gitem = CPUFanLED;
+                        section = CPUFanLED;
                         break;
                     case BIOSOption_AlririoGenericMethod.SystemTempLED_Out:
-                        gitem = SystemTemFanLED;
+                        section = SystemTempLED;
                         break;
                     case BIOSOption_AlririoGenericMethod.CPUTempLED_Out:
-                        gitem = CPUTemFanLED;
+                        section = CPUTempLED;
                         break;
                     case BIOSOption_AlririoGenericMethod.MemoryLED_Out:
-                        gitem = MemLED;
+                        section = MemLED;
                         break;
                     case BIOSOption_AlririoGenericMethod.HDDLED_Out:
-                        gitem = HDDLED;
+                        section = HDDLED;
                         break;
                     case BIOSOption_AlririoGenericMethod.NvMELED_Out:
-                        gitem = NvMELED;
+                        section = NvMELED;
                         break;
                 }
 
@@ -1195,13 +1195,13 @@ namespace ACtCHWMonitor
                 errorcode = -1;
                 status = 0;
                 bool BIOSfunResult = wmimanagementwmi.GetBIOSOption_AlririoGenericMethod(item, ref state, ref errorcode, ref status);
-                LogDebug.Log.i("[HWMonitor] [" + gitem + "] errorcode=0x" + errorcode.ToString("X")
+                LogDebug.Log.i("[HWMonitor] [" + section + "] errorcode=0x" + errorcode.ToString("X")
                     + "\tstate=0x" + state.ToString("X") + "\tBIOSfunResult=" + BIOSfunResult);
 
-                writeIni.WriteIni_WMILog(gitem, "Status", state.ToString());
-                writeIni.WriteIni_WMILog(gitem, "Errorcode", errorcode.ToString());
-                writeIni.WriteIni_WMILog(gitem, "StatusDetail", status.ToString());
-                writeIni.WriteIni_WMILog(gitem, "BIOSfunResult", BIOSfunResult.ToString());
+                writeIni.WriteIni_WMILog(section, "Status", state.ToString());
+                writeIni.WriteIni_WMILog(section, "Errorcode", errorcode.ToString());
+                writeIni.WriteIni_WMILog(section, "StatusDetail", status.ToString());
+                writeIni.WriteIni_WMILog(section, "BIOSfunResult", BIOSfunResult.ToString());
                 return BIOSfunResult;
             }
             catch (Exception ex)
