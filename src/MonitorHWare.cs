@@ -119,10 +119,10 @@ namespace ACtCHWMonitor
                 Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\OEM\\CareCenter");
                 if (key != null)
                 {
-                    object value = (object)key.GetValue("hwHeahthPullingWMIEvt");
+                    object value = key.GetValue("hwHeahthPullingWMIEvt");
                     if (value != null)
                     {
-                         LogDebug.Log.i("[HWMonitorSmart] val=" + (int)value);
+                        LogDebug.Log.i("[HWMonitorSmart] val=" + (int)value);
                         // Value 1 stops the WMI watcher from starting, so isWMIEvtSupport stays
                         // false and the 20 s poll timer is used instead of firmware events. Any
                         // other value leaves events on.
@@ -180,7 +180,7 @@ namespace ACtCHWMonitor
         }
 
         /// <summary>
-        ///// Start monitoring.
+        /// Start monitoring.
         /// </summary>
         /// <returns></returns>
         public override bool StartMonitor()
@@ -292,7 +292,6 @@ namespace ACtCHWMonitor
                 {
                     _pDiagnosticController.StopTest(lSpecificTestItems);
                     MDH.UpdateValue(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), "isTesting", "False", MonitorEnums.RegistryValueType.enString);
-                    RunningStatusData RSData = new RunningStatusData(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), MonitorEnums.MonitorRunningStatus.Running);
                     List<Object> oParaList = new List<Object>();
                     float TestPercentage = 100;
                     oParaList.Add(TestPercentage);
@@ -373,7 +372,7 @@ namespace ACtCHWMonitor
                 LogDebug.Log.i("[HWMonitorSmart] Timer Starts");
                 if (MDH.GetRegistryKeyValue(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), "period") == null)
                 {
-                    MDH.UpdateValue(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), "period", (int)(24 * 60 * 60 * 1000), MonitorEnums.RegistryValueType.enInt);
+                    MDH.UpdateValue(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), "period", 24 * 60 * 60 * 1000, MonitorEnums.RegistryValueType.enInt);
                 }
                 _timer.Interval = (int)MDH.GetRegistryKeyValue(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), "period");
                 // Each start arms the timer again: the handler is attached once, however often.
@@ -400,7 +399,6 @@ namespace ACtCHWMonitor
                 }
                 LogDebug.Log.i("[HWMonitorSmart] totalTestProgress=" + totalTestProgress);
             }
-            RunningStatusData RSData = new RunningStatusData(MonitorEnums.Plugins.HWMonitor_Smart.ToString(), MonitorEnums.MonitorRunningStatus.Running);
             oParaList = new List<Object>();
             oParaList.Add(totalTestProgress);
             MonitorIsRunning(oParaList);
@@ -476,9 +474,7 @@ namespace ACtCHWMonitor
             LogDebug.Log.i("[HWMonitorSmart] WMIRegisterEvent_AlririoGenericEvent Started");
             try
             {
-                ManagementObject obj = new ManagementObject();
-                ManagementScope scope = null;
-                    scope = new ManagementScope("\\root\\wmi");
+                ManagementScope scope = new ManagementScope("\\root\\wmi");
 
                 scope.Connect();
 
@@ -538,9 +534,7 @@ namespace ACtCHWMonitor
             LogDebug.Log.i("[HWMonitorSmart] WMIRegisterEvent Started");
             try
             {
-                ManagementObject obj = new ManagementObject();
-                ManagementScope scope = null;
-                    scope = new ManagementScope("\\root\\wmi");
+                ManagementScope scope = new ManagementScope("\\root\\wmi");
 
                 scope.Connect();
 
@@ -1063,12 +1057,12 @@ namespace ACtCHWMonitor
                                 // are searched.
                                 if (hddDeviceNameFromAD.ToLower().Equals("nvme")&&hardDrives[i].HardDriveSN.Equals(hddDeviceSnFromAD))
                                 {
-                                        writeIni.WriteIni_WMILog(NvMELED, "HDD" + (nvmeIndex + 1), hardDrives[i].HardModelName);
-                                        writeIni.WriteIni_WMILog(NvMELED, "HDDsn" + (nvmeIndex + 1), hardDrives[i].HardDriveSN);
-                                        writeIni.WriteIni_WMILog(NvMELED, "HDDsize" + (nvmeIndex + 1), hardDrives[i].HardDriveSize);
-                                        writeIni.WriteIni_WMILog(NvMELED, "FromSMART", "0");
-                                        nvmeIndex++;
-                                        break;
+                                    writeIni.WriteIni_WMILog(NvMELED, "HDD" + (nvmeIndex + 1), hardDrives[i].HardModelName);
+                                    writeIni.WriteIni_WMILog(NvMELED, "HDDsn" + (nvmeIndex + 1), hardDrives[i].HardDriveSN);
+                                    writeIni.WriteIni_WMILog(NvMELED, "HDDsize" + (nvmeIndex + 1), hardDrives[i].HardDriveSize);
+                                    writeIni.WriteIni_WMILog(NvMELED, "FromSMART", "0");
+                                    nvmeIndex++;
+                                    break;
                                 }
                             }
                             if (nvmeIndex == 0)

@@ -43,16 +43,4 @@ namespace MonitorControlLib
             LastRunningStatus = status;
         }
     }
-
-    public class RunningStatusData
-    {
-        public string m_strPlugin;
-        public MonitorEnums.MonitorRunningStatus m_enStatus;
-
-        public RunningStatusData(string plugin, MonitorEnums.MonitorRunningStatus status)
-        {
-            m_strPlugin = plugin;
-            m_enStatus = status;
-        }
-    }
 }
