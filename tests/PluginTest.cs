@@ -60,11 +60,22 @@ namespace ACtCHWMonitor.Tests
             return (newest == null) ? null : IniFile.Read(newest.FullName, section, key);
         }
 
+        /// <summary>
+        /// Plug-ins of earlier tests still take the refresh message, so one may be writing the log
+        /// while it is deleted: then it tries again.
+        /// </summary>
         protected static void DeleteLog()
         {
-            if (Directory.Exists(LogFolder))
+            for (int attempt = 1; Directory.Exists(LogFolder); attempt++)
             {
-                Directory.Delete(LogFolder, true);
+                try
+                {
+                    Directory.Delete(LogFolder, true);
+                }
+                catch (IOException) when (attempt < 10)
+                {
+                    Thread.Sleep(200);
+                }
             }
         }
 
